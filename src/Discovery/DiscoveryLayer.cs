@@ -145,9 +145,8 @@ namespace PeldeBex.Cartographer.Discovery
             if (got != FileStatus.Ok)
             {
                 // Cleared because a failed parse may have written into _hidden. The defaults then
-                // apply: the layer is on and every kind shows except Other.
+                // apply: the layer is on and every kind shows.
                 System.Array.Clear(_hidden, 0, _hidden.Length);
-                _hidden[(int)Kind.Other] = true;
                 _layerShown = true;
                 if (got == FileStatus.Corrupt)
                     Log.Warning("The legend file was damaged (" + detail + ")" + (aside != null ? " and was moved to " + aside : "") + ". Showing everything.");

@@ -1,4 +1,5 @@
 using System;
+using PeldeBex.Cartographer.Map;
 
 namespace PeldeBex.Cartographer.Render
 {

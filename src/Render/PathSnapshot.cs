@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using PeldeBex.Cartographer.Map;
 
 namespace PeldeBex.Cartographer.Render
 {

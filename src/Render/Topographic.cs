@@ -1,3 +1,4 @@
+using PeldeBex.Cartographer.Map;
 namespace PeldeBex.Cartographer.Render
 {
     /// <summary>
