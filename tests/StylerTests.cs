@@ -80,7 +80,7 @@ namespace PeldeBex.Cartographer.Tests
                     if (px[i] != px[i + 4] || px[i + 1] != px[i + 5] || px[i + 2] != px[i + 6]) changes++;
                 }
             Assert.True(changes > pairs / 5, changes + " of " + pairs);
-            Assert.Equal(0, CartographerControl.CountTileFogMismatches());
+            Assert.True(CartographerControl.CountTileFogMismatches() == 0, CartographerControl.LastTileFogDetails);
             Assert.True(CartographerControl.LastTileFogSampled > 0);
         }
 

@@ -9,8 +9,8 @@ namespace PeldeBex.Cartographer.Render
     internal static class Ink
     {
         /// <summary>
-        /// The primary biome's colour, blended toward the boundary biome's over the last pixel
-        /// before the line between them.
+        /// The primary biome's colour, blended toward the boundary biome's within half a pixel of
+        /// the line between them, so the line is drawn anti-aliased.
         /// </summary>
         public static Rgb Biome(Rgb[] fill, ref Px p)
         {

@@ -2,6 +2,8 @@ namespace PeldeBex.Cartographer.Render
 {
     /// <summary>
     /// One output pixel as the styles read it, filled by the Painter from MapData's samplers.
+    /// The position fields are set for every pixel; the sampled ones only where the ground shows
+    /// (Land and Path), so FogPaint, Frame and Margin read position only.
     /// </summary>
     internal struct Px
     {
