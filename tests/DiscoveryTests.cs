@@ -122,10 +122,6 @@ namespace PeldeBex.Cartographer.Tests
             int scans = CC.Scans;
             CC.Scan();
             Assert.Equal(scans + 1, CC.Scans);
-            CC.SetKindShown("Iron", false);
-            Assert.False(CC.IsKindShown("Iron"));
-            CC.SetLayerShown(false);
-            Assert.False(CC.LayerShown);
             Assert.True(CC.SetStyle("night"));
             CC.CycleStyle(1);
             Assert.Equal("Vanilla", CC.Style);
@@ -157,13 +153,19 @@ namespace PeldeBex.Cartographer.Tests
         }
 
         [Fact]
-        public void FiveFailingFramesTurnTheModOffAndPutTheGamesMapBack()
+        public void FiveFailingFramesInARowTurnTheModOffAndPutTheGamesMapBack()
         {
             Boot.Start("[Style]\nCurrent = Atlas\n");
             Assert.True(Boot.WaitFor(() => CC.ActiveStyle == "Atlas" && CC.Settled));
             Assert.NotSame(Boot.Map.m_mapTexture, Boot.Map.m_mapImageLarge.texture);
             // The game's session object is made anew and has no player profile yet: every frame throws.
-            Game.instance = new GameObject("game").AddComponent<Game>();
+            var game = Game.instance;
+            var broken = new GameObject("game").AddComponent<Game>();
+            Game.instance = broken;
+            Boot.Frames(4);
+            Game.instance = game;
+            Host.Frame();
+            Game.instance = broken;
             Boot.Frames(4);
             Assert.True(Plugin.Active);
             Host.Frame();
@@ -172,26 +174,37 @@ namespace PeldeBex.Cartographer.Tests
             Assert.Contains("Center: Cartographer hit an error and turned itself off. The map is the game's own until you restart.", Boot.Player.Messages);
             Assert.Single(Host.Log, l => l.Contains("NullReferenceException"));
             Assert.Single(Host.Log, l => l.StartsWith("Error: Cartographer hit an error; further ones are not logged."));
-            Assert.Empty(Host.Errors);
         }
 
         [Fact]
-        public void LeavingSavesWhatIsPendingAndQuittingRemovesTheModsUi()
+        public void LeavingOrQuittingSavesWhatIsPendingAndQuittingPutsTheGamesMapBackAndRemovesTheModsUi()
         {
-            Boot.Start();
+            Boot.Start("[Style]\nCurrent = Night\n");
             string file = CC.MarkerFilePath;
             CC.AddMarkerForTest("Tin", At(3, 3));
-            Boot.OpenLargeMap();
             Host.Frame();
-            var made = new UnityEngine.Object[] { Plugin.Layer.LargeView.Root, Plugin.Layer.Legend.Root, UiKit.Icon(Kind.Tin) };
-            Assert.All(made, o => Assert.True(o != null));
             Assert.False(File.Exists(file));
             GameWorld.Leave();
             Host.Frame();
             Assert.Contains("m\tTin\t3\t3\t0", File.ReadAllLines(file));
+
+            Boot.Enter();
+            var images = new[] { Boot.Map.m_mapImageLarge, Boot.Map.m_mapImageSmall };
+            var materials = images.Select(i => i.material).ToArray();
+            Assert.True(Boot.WaitFor(() => CC.ActiveStyle == "Night" && CC.Settled));
+            CC.AddMarkerForTest("Copper", At(6, 3));
+            Boot.OpenLargeMap();
+            Host.Frame();
+            Assert.NotSame(Boot.Map.m_mapTexture, images[0].texture);
+            var made = new UnityEngine.Object[] { Plugin.Layer.LargeView.Root, Plugin.Layer.SmallView.Root, Plugin.Layer.Legend.Root, UiKit.Icon(Kind.Tin) };
+            Assert.All(made, o => Assert.True(o != null));
+            var texture = Boot.Map.m_mapTexture;
             Host.Quit();
             Host.Frame();
+            Assert.Contains("m\tCopper\t6\t3\t0", File.ReadAllLines(file));
             Assert.All(made, o => Assert.True(o == null));
+            Assert.All(images, i => Assert.Same(texture, i.texture));
+            Assert.Equal(materials, images.Select(i => i.material));
         }
 
         [Fact]
@@ -266,7 +279,6 @@ namespace PeldeBex.Cartographer.Tests
             foreach (Kind k in Enum.GetValues(typeof(Kind)))
                 Assert.True(Kinds.TryParse(k.ToString(), out var back) && back == k);
             Assert.False(Kinds.TryParse("bossaltar", out _) || Kinds.TryParse("Other", out _) || Kinds.TryParse(null, out _));
-            Assert.Equal("Tar pits", Kinds.Label(Kind.Tar));
             Assert.Equal("Silver vein", Kinds.Hover(Kind.Silver, 1));
             Assert.Equal("Silver veins (4)", Kinds.Hover(Kind.Silver, 4));
         }

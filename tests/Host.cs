@@ -1,15 +1,30 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using BepInEx;
 using HostStub;
 using UnityEngine;
 using Xunit;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: PeldeBex.Cartographer.Tests.NoSwallowedErrors]
 
 namespace PeldeBex.Cartographer.Tests
 {
+    /// <summary>An exception thrown inside a Unity message during a test's frames fails that test.</summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    internal sealed class NoSwallowedErrors : BeforeAfterTestAttribute
+    {
+        public override void After(MethodInfo test)
+        {
+            var errors = Host.Errors.ToArray();
+            Host.Errors.Clear();
+            Assert.Empty(errors);
+        }
+    }
+
     /// <summary>Plays the host for a test: a fresh config folder, the plug-in loaded as BepInEx loads it, the world entered.</summary>
     internal static class Boot
     {

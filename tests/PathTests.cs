@@ -25,8 +25,9 @@ namespace PeldeBex.Cartographer.Tests
             GameWorld.PaintDisc(new Vector3(20f, 0f, 50f), 3f, new Color(1f, 0f, 0f));
             Boot.Walk(new Vector3(40f, 40f, 0f));
 
+            // Dirt: 21 discs of 9 cells 2 m apart along x, 43 x 3 cells in all; paving 13 cells, the field 29.
             string counts = CartographerControl.PathCounts;
-            Assert.All(counts.Split(' '), n => Assert.NotEqual("0", n));
+            Assert.Equal("129 13 29", counts);
             Assert.Equal("Cultivated", CartographerControl.PathAt(new Vector3(20f, 0f, -10f)));
             Assert.Equal("Paved", CartographerControl.PathAt(new Vector3(35f, 0f, 8f)));
             Assert.Equal(0, CartographerControl.PathCellsNear(new Vector3(20f, 0f, 50f), 4f));
@@ -39,7 +40,19 @@ namespace PeldeBex.Cartographer.Tests
             CartographerControl.PathsShown = false;
             Host.Frame();
             without = Tile(at);
-            Assert.NotEqual(with, without);
+            // The pixels that differ lie over the recorded cells, with a metre of edge.
+            var tile = Plugin.Styler.LargeTileAt(at);
+            float step = 256 >> tile.Level, size = Boot.Map.m_textureSize, metres = Boot.Map.m_pixelSize;
+            int differ = 0;
+            for (int i = 0; i < 256 * 256; i++)
+            {
+                if (with[i * 4] == without[i * 4] && with[i * 4 + 1] == without[i * 4 + 1] && with[i * 4 + 2] == without[i * 4 + 2]) continue;
+                differ++;
+                var world = new Vector3((tile.X * step + (i % 256 + 0.5f) * step / 256 - size / 2) * metres, 0f,
+                    (tile.Y * step + (i / 256 + 0.5f) * step / 256 - size / 2) * metres);
+                Assert.True(CartographerControl.PathCellsNear(world, 1.5f) > 0, "a change at " + world);
+            }
+            Assert.True(differ > 256 * 4, differ + " pixels differ");
 
             GameWorld.Leave();
             Host.Frame();

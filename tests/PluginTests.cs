@@ -17,6 +17,35 @@ namespace PeldeBex.Cartographer.Tests
             Assert.Equal("Atlas", CartographerControl.Style);
         }
 
+        [Fact]
+        public void TheStyleKeyStepsTheStyleWithTheLargeMapOpenAndNoTyping()
+        {
+            Boot.Start();
+            Host.Press(KeyCode.Quote);
+            Boot.Frames(1);
+            Assert.Equal("Vanilla", CartographerControl.Style);
+            Boot.OpenLargeMap();
+            Minimap.SetTextInput(true);
+            Host.Press(KeyCode.Quote);
+            Boot.Frames(1);
+            Minimap.SetTextInput(false);
+            Assert.Equal("Vanilla", CartographerControl.Style);
+
+            Host.Press(KeyCode.Quote);
+            Assert.True(Boot.WaitFor(() => CartographerControl.ActiveStyle == "Topographic" && CartographerControl.Settled));
+            Assert.Same(CartographerControl.BaseTexture, Boot.Map.m_mapImageLarge.texture);
+            Assert.Same(CartographerControl.BaseTexture, Boot.Map.m_mapImageSmall.texture);
+            // Shift steps back, and from Vanilla back wraps to the last style.
+            Host.Hold(KeyCode.LeftShift, true);
+            Host.Press(KeyCode.Quote);
+            Boot.Frames(1);
+            Assert.Equal("Vanilla", CartographerControl.Style);
+            Host.Press(KeyCode.Quote);
+            Boot.Frames(1);
+            Host.Hold(KeyCode.LeftShift, false);
+            Assert.Equal("Night", CartographerControl.Style);
+        }
+
         [Theory]
         [InlineData("off")]
         [InlineData("batch")]

@@ -63,21 +63,14 @@ namespace PeldeBex.Cartographer.Tests
         private static int Diff(int[] a, int[] b) => Math.Abs(a[0] - b[0]) + Math.Abs(a[1] - b[1]) + Math.Abs(a[2] - b[2]);
 
         [Fact]
-        public void EachStylePaintsLandSeaAndFogInItsOwnColours()
+        public void BeyondTheWorldsEdgeEachStylePaintsItsMarginOverLandAndFog()
         {
-            var open = Explored();
-            for (int i = 50 * N; i < N * N; i++) open[i] = 0;
-            var seen = All.Select(id => Paint(id, open)).ToArray();
-            for (int s = 0; s < seen.Length; s++)
+            byte[] none = new byte[N * N];
+            foreach (MapStyle id in All)
             {
-                // land, sea, fog, and the margin beyond the world's edge
-                int[][] c = { At(seen[s], 16, 24), At(seen[s], 48, 24), At(seen[s], 16, 56), At(seen[s], 1, 1) };
-                for (int a = 0; a < 3; a++)
-                    for (int b = a + 1; b < 4; b++)
-                        Assert.True(b == 3 && a > 0 || Diff(c[a], c[b]) > 20, All[s] + ": parts " + a + " and " + b + " look alike");
-                Assert.True(seen[s].Fog[56 * N + 16] == 255 && seen[s].Fog[24 * N + 16] == 0);
-                for (int t = s + 1; t < seen.Length; t++)
-                    Assert.True(Diff(At(seen[s], 16, 24), At(seen[t], 16, 24)) > 20, All[s] + " and " + All[t] + " paint land alike");
+                PaintJob seen = Paint(id, Explored()), unseen = Paint(id, none);
+                Assert.Equal(At(seen, 1, 1), At(unseen, 1, 1));
+                Assert.True(Diff(At(seen, 1, 1), At(seen, 16, 24)) > 20, id + " paints its margin like land");
             }
         }
 

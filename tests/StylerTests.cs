@@ -1,7 +1,9 @@
 using System;
+using System.Threading;
 using HostStub;
 using PeldeBex.Cartographer.Render;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace PeldeBex.Cartographer.Tests
@@ -58,16 +60,35 @@ namespace PeldeBex.Cartographer.Tests
             }
         }
 
+        // The topmost active image of the large map's tile layer over the map's centre, where the player is.
+        static RawImage TileOverPlayer()
+        {
+            var map = Boot.Map.m_mapImageLarge.rectTransform;
+            RawImage top = null;
+            for (int i = 0; i < map.childCount; i++)
+            {
+                var layer = map.GetChild(i);
+                if (layer.name != "Cartographer Tiles Large" || !layer.gameObject.activeSelf) continue;
+                for (int j = 0; j < layer.childCount; j++)
+                {
+                    var img = layer.GetChild(j).GetComponent<RawImage>();
+                    if (img.gameObject.activeSelf && RectTransformUtility.RectangleContainsScreenPoint(img.rectTransform, map.position)) top = img;
+                }
+            }
+            return top;
+        }
+
         [Fact]
-        public void ZoomedInTheLargeMapShowsTilesWithDetailAndFogAsExplored()
+        public void ZoomedInTheLargeMapShowsSharperTilesWithDetailAndFogAsExplored()
         {
             Boot.Start("[Style]\nCurrent = Topographic\n");
+            var at = new Vector3(5f, 40f, 5f);
+            Boot.Player.transform.position = at;
             Settle("Topographic");
             Boot.OpenLargeMap(0.25f);
             var styler = Plugin.Styler;
-            Assert.True(Boot.WaitFor(() => CartographerControl.LargeTilesShown > 0 && styler.LargeTileAt(Vector3.zero)?.Revealed == true));
-            Assert.Equal(0, CartographerControl.ForeignTilesShown);
-            var tile = styler.LargeTileAt(Vector3.zero);
+            Assert.True(Boot.WaitFor(() => TileOverPlayer() is { } shown && shown.texture == styler.LargeTileAt(at)?.Tex && shown.color.a == 1f));
+            var tile = styler.LargeTileAt(at);
             var px = tile.Tex.GetRawTextureData();
             // Within one texel of the whole map the tile still changes from pixel to pixel.
             int per = 1 << tile.Level, changes = 0, pairs = 0;
@@ -82,20 +103,58 @@ namespace PeldeBex.Cartographer.Tests
             Assert.True(changes > pairs / 5, changes + " of " + pairs);
             Assert.True(CartographerControl.CountTileFogMismatches() == 0, CartographerControl.LastTileFogDetails);
             Assert.True(CartographerControl.LastTileFogSampled > 0);
+
+            // A step closer, with the painting slowed: the coarser tile stays until the sharper one has landed.
+            int level = styler.LargeTiles.Level;
+            CartographerControl.TileDelayMsForTest = 30;
+            Boot.Map.m_largeZoom = 0.125f;
+            bool gap = false;
+            bool sharp = Boot.WaitFor(() =>
+            {
+                var shown = TileOverPlayer();
+                gap |= shown?.texture == null;
+                return styler.LargeTiles.Level == level + 1 && shown?.texture == styler.LargeTileAt(at)?.Tex;
+            });
+            CartographerControl.TileDelayMsForTest = 0;
+            Assert.True(sharp && !gap);
+
+            // Another style while zoomed in: no tile of the one before is shown again.
+            Assert.True(CartographerControl.SetStyle("Night"));
+            Assert.True(Boot.WaitFor(() =>
+            {
+                Assert.Equal(0, CartographerControl.ForeignTilesShown);
+                return CartographerControl.Settled && TileOverPlayer()?.texture == styler.LargeTileAt(at)?.Tex;
+            }));
         }
 
         [Fact]
-        public void ExploredGroundIsStyledSoonWithNoFogLeakAndVanillaPutsTheGamesMapBack()
+        public void NewlyExploredGroundIsStyledWithinASecondAndVanillaPutsTheGamesMapBack()
         {
             Boot.Start("[Style]\nCurrent = Atlas\n");
             var large = Boot.Map.m_mapImageLarge.material;
             var small = Boot.Map.m_mapImageSmall.material;
             Settle("Atlas");
             int regions = CartographerControl.RegionRenders;
-            Boot.Walk(new Vector3(0f, 40f, 80f));
-            Assert.True(Boot.WaitFor(() => CartographerControl.CountFogLeaks() == 0, 1.5f), CartographerControl.CountFogLeaks() + " leaks");
-            Assert.True(CartographerControl.LastFogChecked > 0);
+            var fogged = At(CartographerControl.BaseTexture.GetRawTextureData(), 250f, 0f);
+            // Counted from the frame that explores it, with the worker given time.
+            Boot.Player.transform.position = new Vector3(250f, 40f, 0f);
+            int frames = 0;
+            while (frames < 60 && At(CartographerControl.BaseTexture.GetRawTextureData(), 250f, 0f).Equals(fogged))
+            {
+                Host.Frame();
+                Thread.Sleep(10);
+                frames++;
+            }
+            var styled = At(CartographerControl.BaseTexture.GetRawTextureData(), 250f, 0f);
+            Assert.True(frames < 60, "still fog after a second");
             Assert.True(CartographerControl.RegionRenders > regions);
+            Assert.Equal(0, CartographerControl.CountFogLeaks());
+            Assert.True(CartographerControl.LastFogChecked > 0);
+            // A whole render of the map as explored now paints the same land there.
+            Settle("Night");
+            Settle("Atlas");
+            Assert.Equal(styled, At(CartographerControl.BaseTexture.GetRawTextureData(), 250f, 0f));
+
             Settle("Vanilla");
             Assert.Same(Boot.Map.m_mapTexture, Boot.Map.m_mapImageLarge.texture);
             Assert.Same(Boot.Map.m_mapTexture, Boot.Map.m_mapImageSmall.texture);

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using HostStub;
@@ -9,10 +10,14 @@ namespace PeldeBex.Cartographer.Tests
 {
     public class UiTests
     {
-        // Markers put straight into the layer, the large map open on them.
-        static void OpenWith(params (string kind, float x, float z)[] marks)
+        // Markers put straight into the layer, the large map open on them; the game's own
+        // right-click handler is on the map before the mod hooks it.
+        static void OpenWith(Action<UIInputHandler> game, params (string kind, float x, float z)[] marks)
         {
-            Boot.Start();
+            Boot.Start(enter: false);
+            Boot.Enter();
+            Boot.Map.m_mapImageLarge.GetComponent<UIInputHandler>().m_onRightClick = game;
+            Host.Frame();
             foreach (var m in marks) Assert.True(C.AddMarkerForTest(m.kind, new Vector3(m.x, 0f, m.z)));
             Boot.OpenLargeMap(0.3f);
             Boot.Frames(2);
@@ -49,9 +54,11 @@ namespace PeldeBex.Cartographer.Tests
         [Fact]
         public void ARightClickRemovesTheGroupAndSavesUnlessAGamePinIsThereOrThePlayerTypes()
         {
-            OpenWith(("Copper", 20f, 10f), ("Tin", -30f, -20f), ("Iron", 60f, -60f));
+            int gameClicks = 0;
+            OpenWith(_ => gameClicks++, ("Copper", 20f, 10f), ("Tin", -30f, -20f), ("Iron", 60f, -60f));
             Assert.True(Host.RightClick(C.GroupScreenPoint("Copper")));
             Assert.Equal(0, C.CountOf("Copper"));
+            Assert.Equal(1, gameClicks);
             var saved = File.ReadAllText(C.MarkerFilePath);
             Assert.DoesNotContain("Copper", saved);
             Assert.Contains("Tin", saved);
@@ -78,7 +85,7 @@ namespace PeldeBex.Cartographer.Tests
         [Fact]
         public void TheLayerKeyAndTheLegendsClicksSwitchMarkersAndStyleAndKeepThatAcrossAReturn()
         {
-            OpenWith(("Copper", 20f, 10f), ("Tin", -30f, -20f));
+            OpenWith(null, ("Copper", 20f, 10f), ("Tin", -30f, -20f));
             Host.Press(KeyCode.Slash);
             Boot.Frames(1);
             Assert.False(C.LayerShown);
