@@ -16,8 +16,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     public static class Paths
@@ -121,7 +120,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<string, string> _read = new Dictionary<string, string>();
         readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string path, bool saveOnInit)
         {
@@ -158,7 +156,6 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            if (!SaveOnConfigSet) return;
             var sb = new StringBuilder();
             string section = null;
             foreach (var e in _entries)

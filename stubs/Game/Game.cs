@@ -116,7 +116,7 @@ public sealed class Location : MonoBehaviour
 
 public sealed class MessageHud
 {
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { Center }
 }
 
 public sealed class Player : MonoBehaviour
@@ -130,8 +130,7 @@ public sealed class Player : MonoBehaviour
 public sealed class Chat : MonoBehaviour
 {
     public static Chat instance;
-    public bool Focused;
-    public bool HasFocus() => Focused;
+    public bool HasFocus() => false;
 }
 
 public sealed class Console : MonoBehaviour
@@ -142,31 +141,27 @@ public sealed class Console : MonoBehaviour
 
 public sealed class TextInput : MonoBehaviour
 {
-    public static bool Visible;
-    public static bool IsVisible() => Visible;
+    public static bool IsVisible() => false;
 }
 
 public sealed class Menu : MonoBehaviour
 {
-    public static bool Open;
-    public static bool IsActive() => Open;
+    public static bool IsActive() => false;
 }
 
-/// <summary>Keys and buttons as the host presses them this frame, and the pointer.</summary>
+/// <summary>Keys as the host presses them this frame, and the pointer; no button is ever down.</summary>
 public static class ZInput
 {
     internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
     internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-    internal static readonly HashSet<string> ButtonsDown = new HashSet<string>();
     public static Vector2 pointerPosition { get; set; }
     public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
     public static bool GetKey(KeyCode key) => Held.Contains(key) || Down.Contains(key);
-    public static bool GetButtonDown(string name) => ButtonsDown.Contains(name);
+    public static bool GetButtonDown(string name) => false;
 }
 
 /// <summary>Click handlers on a UI element; the host's right-click at a point inside it calls m_onRightClick.</summary>
 public sealed class UIInputHandler : MonoBehaviour
 {
-    public Action<UIInputHandler> m_onLeftClick;
     public Action<UIInputHandler> m_onRightClick;
 }

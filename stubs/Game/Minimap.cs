@@ -10,7 +10,7 @@ using UnityEngine.UI;
 public sealed class Heightmap
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
 
     internal static Heightmap Loaded;
 
@@ -25,8 +25,8 @@ public sealed class Heightmap
 public sealed class Minimap : MonoBehaviour
 {
     public static Minimap instance;
-    public enum MapMode { None, Small, Large }
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4, Death, Boss }
+    public enum MapMode { Small, Large }
+    public enum PinType { Icon0 }
 
     public sealed class PinData
     {
@@ -104,12 +104,7 @@ public sealed class Minimap : MonoBehaviour
         m_fogTexture.SetPixels(fog);
         foreach (var img in new[] { m_mapImageLarge, m_mapImageSmall })
         {
-            var mat = new Material(Shader.Find("Custom/Minimap")) { name = "minimap" };
-            mat.SetTexture("_MainTex", m_mapTexture);
-            mat.SetTexture("_HeightTex", m_heightTexture);
-            mat.SetTexture("_MaskTex", m_forestMaskTexture);
-            mat.SetTexture("_FogTex", m_fogTexture);
-            img.material = mat;
+            img.material = new Material(Shader.Find("Custom/Minimap")) { name = "minimap" };
             img.texture = m_mapTexture;
         }
         SetMapMode(MapMode.Small);

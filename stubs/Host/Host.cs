@@ -56,7 +56,6 @@ namespace HostStub
 
         public static void Press(KeyCode key) => ZInput.Down.Add(key);
         public static void Hold(KeyCode key, bool held) { if (held) ZInput.Held.Add(key); else ZInput.Held.Remove(key); }
-        public static void PressButton(string name) => ZInput.ButtonsDown.Add(name);
 
         /// <summary>A left click at a screen point reaches the topmost active button there.</summary>
         public static bool Click(Vector2 screen)
@@ -96,8 +95,6 @@ namespace HostStub
         public static void Frame(float dt = 1f / 60f)
         {
             Time.frameCount++;
-            Time.deltaTime = dt;
-            Time.time += dt;
             Time.unscaledTime += dt;
             foreach (var b in Behaviours.ToArray())
             {
@@ -108,7 +105,6 @@ namespace HostStub
             foreach (var b in Behaviours.ToArray())
                 if (b.isActiveAndEnabled && Started.Contains(b)) Message(b, "LateUpdate");
             ZInput.Down.Clear();
-            ZInput.ButtonsDown.Clear();
             EndOfFrame();
         }
 

@@ -2,16 +2,13 @@
 // keys, textures that hold their pixels, materials and sprites. A plain replacement written for
 // this project's calls; nothing is drawn.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public static class Time
     {
         public static int frameCount { get; internal set; }
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Application
@@ -24,16 +21,11 @@ namespace UnityEngine
         public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Vulkan;
     }
 
-    public enum KeyCode
-    {
-        None, Backspace, Tab, Return, Escape, Space, Quote, Comma, Minus, Period, Slash,
-        Alpha0, Alpha1, Alpha2, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W,
-        X, Y, Z, LeftShift, RightShift, LeftControl, RightControl, F1, F2, Mouse0, Mouse1,
-    }
+    public enum KeyCode { Quote, Slash, LeftShift, RightShift }
 
-    public enum TextureFormat { RGBA32, RGB24, RFloat }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32, RFloat }
+    public enum FilterMode { Bilinear }
+    public enum TextureWrapMode { Clamp }
 
     public class Texture : Object
     {
@@ -50,7 +42,6 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         public readonly TextureFormat format;
-        public int mipmapCount { get; }
         Color[] _pixels;
         byte[] _raw;
 
@@ -59,13 +50,8 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
             this.format = format;
-            int levels = 1;
-            for (int s = Math.Max(width, height); mipChain && s > 1; s >>= 1) levels++;
-            mipmapCount = levels;
             _pixels = new Color[width * height];
         }
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public void LoadRawTextureData(byte[] data)
         {
@@ -122,10 +108,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => new Sprite { texture = texture, rect = rect };
+            => new Sprite { texture = texture };
     }
 
     public sealed class Shader : Object
@@ -135,25 +120,11 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
-        public Shader shader;
-
-        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            foreach (var p in source._textures) _textures[p.Key] = p.Value;
-        }
-
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Texture GetTexture(string property) => _textures.TryGetValue(property, out var t) ? t : null;
-        public void SetTexture(string property, Texture t) => _textures[property] = t;
+        public Material(Shader shader) { name = shader != null ? shader.name : ""; }
     }
 
     namespace Rendering
     {
-        public enum GraphicsDeviceType { Null, Direct3D11, Vulkan }
+        public enum GraphicsDeviceType { Null, Vulkan }
     }
 }

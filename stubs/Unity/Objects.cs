@@ -8,7 +8,7 @@ using HostStub;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -30,7 +30,6 @@ namespace UnityEngine
         static bool Dead(Object o) => ReferenceEquals(o, null) || o.Destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : !Dead(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => _id;
     }
@@ -80,8 +79,6 @@ namespace UnityEngine
             foreach (var t in components)
                 if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
-
-        public GameObject() : this("New Game Object") { }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -232,12 +229,9 @@ namespace UnityEngine
     {
     }
 
-    public enum RenderMode { ScreenSpaceOverlay }
-
     public sealed class Canvas : Behaviour
     {
         public float scaleFactor = 1f;
-        public RenderMode renderMode;
 
         public Canvas rootCanvas
         {

@@ -10,7 +10,6 @@ namespace UnityEngine.Events
     {
         Action _calls;
         public void AddListener(Action call) => _calls += call;
-        public void RemoveListener(Action call) => _calls -= call;
         public void Invoke() => _calls?.Invoke();
     }
 }
@@ -65,8 +64,7 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, Left, Center, Right, MidlineLeft, Midline, MidlineRight }
-    public enum FontStyles { Normal = 0, Bold = 1 }
+    public enum TextAlignmentOptions { Center, MidlineLeft, MidlineRight }
 
     /// <summary>Text that measures itself at a fixed average advance of 0.55 em a character.</summary>
     public sealed class TextMeshProUGUI : UnityEngine.UI.MaskableGraphic
@@ -74,7 +72,6 @@ namespace TMPro
         public string text = "";
         public float fontSize = 36f;
         public TextAlignmentOptions alignment;
-        public FontStyles fontStyle;
         public bool enableWordWrapping = true;
         public float preferredWidth => (text ?? "").Length * fontSize * 0.55f;
         public void ForceMeshUpdate() { }
