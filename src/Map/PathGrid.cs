@@ -5,7 +5,13 @@ using PeldeBex.Cartographer.Render;
 namespace PeldeBex.Cartographer.Map;
 
 /// <summary>The byte stored for a cell; the distance planes keep their own order (dirt, cultivated, paved).</summary>
-internal enum PathKind { None, Dirt, Paved, Cultivated }
+internal enum PathKind
+{
+    None,
+    Dirt,
+    Paved,
+    Cultivated,
+}
 
 /// <summary>
 /// Recorded ground on whole world metres, in 64 x 64 zones of one byte a cell. The live zones
@@ -17,7 +23,7 @@ internal sealed class PathGrid
     private readonly Dictionary<long, byte[]> _zones = new Dictionary<long, byte[]>();
     private readonly HashSet<long> _dirty = new HashSet<long>();     // live zones changed since the last publish
     private readonly HashSet<long> _pending = new HashSet<long>();   // zones whose distance planes are behind the cells
-    private readonly HashSet<long> _changed = new HashSet<long>();   // for TakeChangedZones, under its own lock
+    private readonly HashSet<long> _changed = new HashSet<long>();   // for TakeChangedZones
     private Dictionary<long, byte[]> _cells = new Dictionary<long, byte[]>();
     private Dictionary<long, byte[]> _dist = new Dictionary<long, byte[]>();
     private volatile PathSnapshot _snapshot = PathSnapshot.Empty;
@@ -28,9 +34,9 @@ internal sealed class PathGrid
     public int ZoneCount => _zones.Count;
 
     /// <summary>Goes up on every change of a cell, so a saver can tell whether it is behind.</summary>
-    internal int Version { get; private set; }
+    public int Version { get; private set; }
 
-    internal Dictionary<long, byte[]> Zones => _zones;
+    public Dictionary<long, byte[]> Zones => _zones;
 
     public static long Key(int gx, int gz) => ((long)gx << 32) | (uint)gz;
 
@@ -117,11 +123,8 @@ internal sealed class PathGrid
     /// <summary>Adds the keys of the zones whose published cells or distances changed since the last call.</summary>
     public void TakeChangedZones(List<long> into)
     {
-        lock (_changed)
-        {
-            into.AddRange(_changed);
-            _changed.Clear();
-        }
+        into.AddRange(_changed);
+        _changed.Clear();
     }
 
     private bool CopyCells()
@@ -139,21 +142,21 @@ internal sealed class PathGrid
                 for (int i = -1; i <= 1; i++)
                     _pending.Add(Key(gx + i, gz + j));
         }
-        lock (_changed) _changed.UnionWith(_dirty);
+        _changed.UnionWith(_dirty);
         _dirty.Clear();
         _cells = cells;
         return true;
     }
 
     /// <summary>The zones whose planes are behind, with the published cells to compute them from; null when none are.</summary>
-    internal DistanceWork TakeDistanceWork() => _pending.Count == 0 ? null : new DistanceWork(new List<long>(_pending), _cells);
+    public DistanceWork TakeDistanceWork() => _pending.Count == 0 ? null : new DistanceWork(new List<long>(_pending), _cells);
 
     /// <summary>
     /// Takes finished planes and publishes them. A plane is kept only when the cells of its zone
     /// and neighbours are still those it was computed from; otherwise a newer change has put the
     /// zone back in line, and its plane waits for that.
     /// </summary>
-    internal void Apply(DistanceWork work)
+    public void Apply(DistanceWork work)
     {
         var dist = new Dictionary<long, byte[]>(_dist);
         foreach (var pair in work.Planes)
@@ -165,7 +168,7 @@ internal sealed class PathGrid
             if (old == pair.Value || (old != null && pair.Value != null && old.AsSpan().SequenceEqual(pair.Value))) continue;
             if (pair.Value == null) dist.Remove(key);
             else dist[key] = pair.Value;
-            lock (_changed) _changed.Add(key);
+            _changed.Add(key);
         }
         _dist = dist;
         _snapshot = new PathSnapshot(_cells, _dist);

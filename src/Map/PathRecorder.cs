@@ -179,7 +179,7 @@ internal sealed class PathRecorder
     internal static bool TryParse(string text, PathGrid into, out string error)
     {
         error = null;
-        var lines = (text ?? "").Replace("\r\n", "\n").Split('\n');
+        var lines = text.Replace("\r\n", "\n").Split('\n');
         if (lines.Length < 2 || lines[0] != MarkerFile.Header + " paths " + MarkerFile.Version.ToString(CultureInfo.InvariantCulture))
         {
             error = "The first line is not a Cartographer path header.";

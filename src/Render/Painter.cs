@@ -45,11 +45,9 @@ namespace PeldeBex.Cartographer.Render
         public static void Paint(PaintJob job)
         {
             MapData map = job.Map;
-            if (map == null || job.Style == null || job.Open == null || job.Open.Length != map.Size * map.Size)
-                throw new ArgumentException("a paint job needs a map, a style and an explored state of the map's size");
             int w = job.Width, h = job.Height;
-            if (job.Rgba == null || job.Rgba.Length != w * h * 4) job.Rgba = new byte[w * h * 4];
-            if (job.Fog == null || job.Fog.Length != w * h) job.Fog = new byte[w * h];
+            job.Rgba = new byte[w * h * 4];
+            job.Fog = new byte[w * h];
             float half = map.HalfSize, ps = map.PixelSize;
             // The paths are read only when a zone of them lies near the rectangle.
             bool paths = job.Paths != null && job.Paths.Touches((job.X0 - half) * ps, (job.Y0 - half) * ps,

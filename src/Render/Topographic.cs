@@ -1,4 +1,5 @@
 using PeldeBex.Cartographer.Map;
+
 namespace PeldeBex.Cartographer.Render
 {
     /// <summary>

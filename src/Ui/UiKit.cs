@@ -28,8 +28,6 @@ namespace PeldeBex.Cartographer.Ui
         static readonly List<Object> Made = new List<Object>();
         static readonly Sprite[] Icons = new Sprite[Kinds.Count];
         static Sprite _panel, _round;
-        // Dead objects are dropped from the list when it has doubled since the last sweep.
-        static int _sweepAt = 64;
 
         public static Sprite Panel
         {
@@ -81,7 +79,6 @@ namespace PeldeBex.Cartographer.Ui
                 if (o != null)
                     Object.Destroy(o);
             Made.Clear();
-            _sweepAt = 64;
             var sprites = new List<Sprite>(Icons) { _panel, _round };
             foreach (var s in sprites)
             {
@@ -96,11 +93,6 @@ namespace PeldeBex.Cartographer.Ui
 
         static T Track<T>(T o) where T : Object
         {
-            if (Made.Count >= _sweepAt)
-            {
-                Made.RemoveAll(m => m == null);
-                _sweepAt = Mathf.Max(64, Made.Count * 2);
-            }
             Made.Add(o);
             return o;
         }
