@@ -49,6 +49,7 @@ namespace PeldeBex.Cartographer.Tests
             {
                 Map = Map, Open = open, Style = Styles.Get(id), Paths = paths,
                 Width = size, Height = size, X0 = x0, Y0 = y0, Step = step,
+                Rgba = new byte[size * size * 4], Fog = new byte[size * size],
             };
             Painter.Paint(job);
             return job;

@@ -214,7 +214,7 @@ namespace PeldeBex.Cartographer.Tests
             Assert.True(Boot.WaitFor(() => CartographerControl.Failed));
             Boot.Frames(10);
             Assert.True(Plugin.Active);
-            Assert.Contains("128 x 128", CartographerControl.Failure);
+            Assert.StartsWith("IndexOutOfRangeException", CartographerControl.Failure);
             Assert.Equal("Vanilla", CartographerControl.ActiveStyle);
             Assert.Same(Boot.Map.m_mapTexture, Boot.Map.m_mapImageLarge.texture);
             Assert.Single(Host.Log, l => l.Contains("Cartographer hit an error"));

@@ -46,8 +46,6 @@ namespace PeldeBex.Cartographer.Render
         {
             MapData map = job.Map;
             int w = job.Width, h = job.Height;
-            job.Rgba = new byte[w * h * 4];
-            job.Fog = new byte[w * h];
             float half = map.HalfSize, ps = map.PixelSize;
             // The paths are read only when a zone of them lies near the rectangle.
             bool paths = job.Paths != null && job.Paths.Touches((job.X0 - half) * ps, (job.Y0 - half) * ps,
