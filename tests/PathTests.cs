@@ -40,7 +40,7 @@ namespace PeldeBex.Cartographer.Tests
             CartographerControl.PathsShown = false;
             Host.Frame();
             without = Tile(at);
-            // The pixels that differ lie over the recorded cells, with a metre of edge.
+            // The pixels that differ lie within 1.5 m of a recorded cell, where the styles draw a path's edge.
             var tile = Plugin.Styler.LargeTileAt(at);
             float step = 256 >> tile.Level, size = Boot.Map.m_textureSize, metres = Boot.Map.m_pixelSize;
             int differ = 0;
