@@ -34,9 +34,10 @@ namespace PeldeBex.Cartographer
             if (Plugin.Cfg == null) return false;
             MapStyle s;
             // Parsing ignores case. Null, empty or unknown names throw here and are caught, so the
-            // setting stays as it was.
+            // setting stays as it was. Parse also takes numbers and comma lists, which name no style.
             try { s = (MapStyle)Enum.Parse(typeof(MapStyle), name, true); }
             catch (Exception) { return false; }
+            if (!Enum.IsDefined(typeof(MapStyle), s) || !s.ToString().Equals(name.Trim(), StringComparison.OrdinalIgnoreCase)) return false;
             Plugin.Cfg.Style.Value = s;
             return true;
         }

@@ -76,6 +76,15 @@ namespace PeldeBex.Cartographer.Tests
         }
 
         [Fact]
+        public void AThinLineFadesWithoutAStepTowardsItsEdge()
+        {
+            // Width 0.5: full coverage 0.5 out to 0.25 px, then falling with the distance to 0 at 0.75 px.
+            Assert.Equal(0.5f, MathX.Line(0f, 0.5f));
+            for (float d = 0.2f; d < 0.8f; d += 0.01f)
+                Assert.True(MathX.Abs(MathX.Line(d + 0.01f, 0.5f) - MathX.Line(d, 0.5f)) <= 0.011f, "step at " + d);
+        }
+
+        [Fact]
         public void FogFollowsTheExploredStateOnTheWholeMapAndOnTiles()
         {
             byte[] open = Scattered();

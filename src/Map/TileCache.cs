@@ -493,6 +493,8 @@ internal sealed class TileLayer
                 long pk = TileCache.KeyOf(level - up, pgx, pgy);
                 TileCache.Tile parent = cache.Get(pk);
                 if (parent == null || !parent.Revealed) continue;
+                // The ancestor is in use, so eviction keeps it while the sharper tile is pending.
+                parent.LastFrame = frame;
                 // Each coarse tile is placed once. Placing coarse tiles before fine ones puts them
                 // lower in sibling order, so fine tiles draw on top.
                 if (coarse.Add(pk)) Place(parent, uv, now);

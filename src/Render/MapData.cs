@@ -217,7 +217,7 @@ namespace PeldeBex.Cartographer.Render
                         if (v > s1) { b2 = b1; s2 = s1; b1 = c; s1 = v; }
                         else if (v > s2) { b2 = c; s2 = v; }
                     }
-                    if (s2 < 0f) { b2 = b1; s2 = 0f; }
+                    if (s2 <= 0f) { b2 = b1; s2 = 0f; }
 
                     primary[i] = (byte)b1;
                     second[i] = (byte)b2;

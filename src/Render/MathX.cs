@@ -36,7 +36,7 @@ namespace PeldeBex.Cartographer.Render
             // 0.75, held at 0.5.
             float c = widthPx * 0.5f + 0.5f - distPx;
             if (c <= 0f) return 0f;
-            if (widthPx < 1f) return c >= widthPx ? widthPx : c * widthPx;
+            if (widthPx < 1f) return c >= widthPx ? widthPx : c;
             return c >= 1f ? 1f : c;
         }
 
