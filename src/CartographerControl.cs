@@ -37,7 +37,7 @@ namespace PeldeBex.Cartographer
             // setting stays as it was. Parse also takes numbers and comma lists, which name no style.
             try { s = (MapStyle)Enum.Parse(typeof(MapStyle), name, true); }
             catch (Exception) { return false; }
-            if (!Enum.IsDefined(typeof(MapStyle), s) || !s.ToString().Equals(name.Trim(), StringComparison.OrdinalIgnoreCase)) return false;
+            if (Array.FindIndex(StyleNames, n => n.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase)) < 0) return false;
             Plugin.Cfg.Style.Value = s;
             return true;
         }
