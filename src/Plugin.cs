@@ -38,7 +38,6 @@ namespace PeldeBex.Cartographer
             Log.Init(Logger, () => Cfg.DebugLogging.Value);
         }
 
-
         void Start()
         {
             if (!Cfg.Enabled.Value)
@@ -102,7 +101,6 @@ namespace PeldeBex.Cartographer
         {
             return (System.Diagnostics.Stopwatch.GetTimestamp() - t0) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
         }
-
 
         void Failed(Exception e)
         {
@@ -172,6 +170,5 @@ namespace PeldeBex.Cartographer
             Ui.UiKit.DestroyAll();
             Active = false;
         }
-
     }
 }

@@ -1,19 +1,12 @@
 using UnityEngine;
 
-
-
-
-
 namespace PeldeBex.Cartographer.Map;
-
 
 internal static class PathCost
 {
-
     public static double MainMaxMs { get; private set; }
     public static double MainTotalMs { get; private set; }
     public static int MainFrames { get; private set; }
-
 
     /// <summary>
     /// Calls in one frame add up, so MainMaxMs is the worst per-frame sum, not the worst single
@@ -24,8 +17,6 @@ internal static class PathCost
         int frame = Time.frameCount;
         if (frame != _frame)
         {
-
-
             _frame = frame;
             _thisFrame = 0;
             MainFrames++;

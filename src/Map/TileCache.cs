@@ -5,17 +5,11 @@ using PeldeBex.Cartographer.Render;
 
 namespace PeldeBex.Cartographer.Map;
 
-
-
-
-
 internal sealed class TileCache
 {
     public const int TileSize = 256;
 
     public const int MaxLevel = 7;
-
-
 
     /// <summary>
     /// Eviction happens only above this count, and only for tiles unused for more than two frames
@@ -113,9 +107,6 @@ internal sealed class TileCache
         return _tiles.TryGetValue(key, out t) ? t : null;
     }
 
-
-
-
     public void BeginWants() => _wanted.Clear();
 
     public Tile Want(int level, int x, int y, int frame)
@@ -138,18 +129,12 @@ internal sealed class TileCache
     {
         lock (_gate)
         {
-
-
-
-
             // The queue is replaced, not appended, so tiles no longer wanted this frame are not
             // drawn.
             _queue.Clear();
             _queue.AddRange(_wanted);
         }
         if (_tiles.Count <= Capacity) return;
-
-
 
         List<Tile> old = _old;
         old.Clear();
@@ -161,14 +146,12 @@ internal sealed class TileCache
         old.Clear();
     }
 
-
     private static readonly Comparison<Tile> ByLastFrame = (a, b) => a.LastFrame.CompareTo(b.LastFrame);
 
     public Tile TakeNext(out int gen)
     {
         lock (_gate)
         {
-
             // Gen is read under the same lock as Style, so the returned gen matches the style the
             // tile is drawn with.
             gen = Gen;
@@ -183,8 +166,6 @@ internal sealed class TileCache
                 _queue[i] = null;
                 t.InFlight = true;
                 t.Style = Style;
-
-
 
                 // This runs under _gate, the same lock that Invalidate and Deliver hold while
                 // touching Fresh.
@@ -205,10 +186,6 @@ internal sealed class TileCache
         if (gen != Gen || !_tiles.TryGetValue(t.Key, out current) || !ReferenceEquals(current, t)) return;
         if (t.Tex == null)
         {
-
-
-
-
             t.Tex = _free.Count > 0 ? _free.Pop() : null;
             // A pooled texture may have been destroyed by Unity. A destroyed texture compares
             // equal to null, so a new one is made.
@@ -231,16 +208,10 @@ internal sealed class TileCache
         // loaded.
         t.Ready = true;
 
-
         lock (_gate) t.Fresh.Deliver();
         t.Deliveries++;
         t.DeliveredFrame = Time.frameCount;
     }
-
-
-
-
-
 
     public void Invalidate(int x0, int y0, int x1, int y1)
     {
@@ -254,7 +225,6 @@ internal sealed class TileCache
             int tx = t.X * size, ty = t.Y * size;
             if (tx >= x1 || tx + size <= x0 || ty >= y1 || ty + size <= y0) continue;
 
-
             t.Fresh.Invalidate();
         }
     }
@@ -262,9 +232,6 @@ internal sealed class TileCache
 
 internal sealed class TileLayer
 {
-
-
-
     private readonly UnityEngine.UI.RawImage _map;
 
     private readonly RectTransform _root;
@@ -273,12 +240,7 @@ internal sealed class TileLayer
 
     private readonly List<UnityEngine.UI.RawImage> _images = new List<UnityEngine.UI.RawImage>();
 
-
-
     private readonly List<Style> _imageStyles = new List<Style>();
-
-
-
 
     private readonly List<long> _order = new List<long>();
     private readonly HashSet<long> _shownCoarse = new HashSet<long>();
@@ -287,8 +249,6 @@ internal sealed class TileLayer
     public List<Style> ShownStyles => _shownStyles;
     private readonly int _size;
     private int _used;
-
-
 
     private float _cx, _cy;
 
@@ -303,14 +263,8 @@ internal sealed class TileLayer
     public float LastLandingAt { get; private set; } = -1;
     private readonly Comparison<long> _byDistance;
 
-
-
-
     private float _holdSince = -1;
     private int _holdLevel = -1, _holdGen = -1;
-
-
-
 
     public int Level { get; private set; }
 
@@ -322,24 +276,17 @@ internal sealed class TileLayer
 
         _material = material;
 
-
-
-
         _size = textureSize;
         var go = new GameObject(name, typeof(RectTransform), typeof(UnityEngine.UI.RectMask2D));
         _root = (RectTransform)go.transform;
-
-
 
         _root.SetParent(map.transform, false);
         _root.anchorMin = Vector2.zero; _root.anchorMax = Vector2.one;
         _root.offsetMin = _root.offsetMax = Vector2.zero; _root.pivot = map.rectTransform.pivot;
 
-
         // As the first child, the tile layer draws behind the map's other children. RectMask2D
         // clips tiles to the map rect.
         _root.SetAsFirstSibling();
-
 
         _byDistance = (a, b) =>
         {
@@ -364,7 +311,6 @@ internal sealed class TileLayer
         _imageStyles.Clear();
     }
 
-
     public void CountForeign(Style onScreen, out int visible, out int hidden)
     {
         visible = hidden = 0;
@@ -378,7 +324,6 @@ internal sealed class TileLayer
         }
     }
 
-
     public static int LevelFor(float screenPxPerTexel)
     {
         if (screenPxPerTexel <= 0) return 0;
@@ -386,7 +331,6 @@ internal sealed class TileLayer
         // 2. Level 0 shows no tiles.
         return Mathf.Clamp(Mathf.RoundToInt(Mathf.Log(screenPxPerTexel, 2f)), 0, TileCache.MaxLevel);
     }
-
 
     public float ScreenPxPerTexel()
     {
@@ -412,8 +356,6 @@ internal sealed class TileLayer
 
         if (level <= 0) { Hide(); _holdSince = -1; return; }
 
-
-
         // A new level or a cleared cache starts a new hold, so old waiting time does not count.
         if (level != _holdLevel || cache.Gen != _holdGen) { _holdLevel = level; _holdGen = cache.Gen; _holdSince = -1; }
         Rect uv = _map.uvRect;
@@ -430,18 +372,13 @@ internal sealed class TileLayer
         _cx = (visL + visR) * 0.5f / tileSize;
         _cy = (visT + visB) * 0.5f / tileSize;
 
-
         List<long> order = _order;
         order.Clear();
         for (int ty = minY; ty <= maxY; ty++)
             for (int tx = minX; tx <= maxX; tx++) order.Add(((long)ty << 32) | (uint)tx);
 
-
-
-
         // Want runs in this order, so the worker gets the tiles nearest the centre first.
         order.Sort(_byDistance);
-
 
         float now = Time.unscaledTime;
         int blank = 0, stillToCome = 0;
@@ -551,7 +488,6 @@ internal sealed class TileLayer
         r.anchorMax = new Vector2((tR - uv.xMin) / uv.width, (tB - uv.yMin) / uv.height);
         r.offsetMin = Vector2.zero; r.offsetMax = Vector2.zero;
         if (img.texture != t.Tex) img.texture = t.Tex;
-
 
         float alpha = TileHold.Alpha(now - t.RevealedAt);
         if (img.color.a != alpha) img.color = new Color(1, 1, 1, alpha);

@@ -4,9 +4,6 @@ using System.Threading;
 
 namespace PeldeBex.Cartographer.Map;
 
-
-
-
 internal sealed class Worker : IDisposable
 {
     private readonly Thread _thread;
@@ -17,17 +14,13 @@ internal sealed class Worker : IDisposable
     private readonly Queue<Action> _done = new Queue<Action>();
     private readonly Action<string> _error;
 
-
-
     public Func<Action> NextTile;
 
     public Worker(Action<string> error)
     {
-
         var seen = new HashSet<string>();
         _error = msg =>
         {
-
             // Failures are grouped by the text before the first colon. Each kind, such as "A map
             // job failed", is logged only once.
             int colon = msg.IndexOf(':');
@@ -43,7 +36,6 @@ internal sealed class Worker : IDisposable
 
     public int Pending { get { lock (_gate) return _jobs.Count; } }
 
-
     public bool Busy { get; private set; }
 
     public void Post(Action job)
@@ -51,14 +43,12 @@ internal sealed class Worker : IDisposable
         lock (_gate) { _jobs.Enqueue(job); Monitor.Pulse(_gate); }
     }
 
-
     public void Nudge() { lock (_gate) Monitor.Pulse(_gate); }
 
     public void Return(Action onMain)
     {
         lock (_gate) _done.Enqueue(onMain);
     }
-
 
     public void Drain(int max)
     {
@@ -93,9 +83,6 @@ internal sealed class Worker : IDisposable
             }
             if (job == null)
             {
-
-
-
                 // The check is made under the lock that Post and Dispose pulse, so their wake-up
                 // cannot be lost. The 250 ms timeout retries NextTile, which nothing pulses.
                 lock (_gate) if (_jobs.Count == 0 && !_stop) Monitor.Wait(_gate, 250);
@@ -105,9 +92,6 @@ internal sealed class Worker : IDisposable
             try { job(); }
             catch (Exception e) { _error("A map job failed: " + e); }
             Busy = false;
-
-
-
         }
     }
 
