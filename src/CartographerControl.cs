@@ -239,10 +239,10 @@ namespace PeldeBex.Cartographer
             var groups = Plugin.Layer.LargeView.Groups;
             var list = new List<string>();
             // The loop is bounded by both Shown and Groups.Count, so a list longer than what is
-            // shown adds nothing. PerKind is read at 0..9, so Kind values must fit that range.
+            // shown adds nothing. PerKind is read at 0..Kinds.Count - 1, one slot a Kind value.
             // Each entry reads "Kind count".
             for (int i = 0; i < Plugin.Layer.LargeView.Shown && i < groups.Count; i++)
-                for (int k = 0; k < 10; k++)
+                for (int k = 0; k < Kinds.Count; k++)
                     if (groups[i].PerKind[k] > 0) list.Add(((Kind)k).ToString() + " " + groups[i].PerKind[k]);
             return list.ToArray();
         }
@@ -346,7 +346,7 @@ namespace PeldeBex.Cartographer
             return removed;
         }
 
-        public static float SameSpot => 4f;
+        public static float SameSpot => MarkerSet.SameSpot;
 
         static PathRecorder Trails => On ? Plugin.Layer.Trails : null;
 

@@ -80,7 +80,7 @@ namespace PeldeBex.Cartographer
         {
             if (!Active) return;
             // The timing is taken in finally, so frames that throw still add their cost.
-            long __mpT0 = System.Diagnostics.Stopwatch.GetTimestamp();
+            long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
             try
             {
                 DoUpdate();
@@ -92,7 +92,7 @@ namespace PeldeBex.Cartographer
             }
             finally
             {
-                PeldeBex.Cartographer.Map.FrameCost.AddMod(Ms(__mpT0));
+                PeldeBex.Cartographer.Map.FrameCost.AddMod(Ms(t0));
             }
         }
 
@@ -125,7 +125,7 @@ namespace PeldeBex.Cartographer
         void LateUpdate()
         {
             if (!Active) return;
-            long __mpT0 = System.Diagnostics.Stopwatch.GetTimestamp();
+            long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
             try
             {
                 Styler.LateUpdate();
@@ -137,7 +137,7 @@ namespace PeldeBex.Cartographer
             }
             finally
             {
-                PeldeBex.Cartographer.Map.FrameCost.AddMod(Ms(__mpT0));
+                PeldeBex.Cartographer.Map.FrameCost.AddMod(Ms(t0));
             }
         }
 

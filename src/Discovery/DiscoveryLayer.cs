@@ -23,9 +23,9 @@ namespace PeldeBex.Cartographer.Discovery
         private readonly MarkerSet _set = new MarkerSet();
         public readonly PathRecorder Trails = new PathRecorder();
         /// <summary>
-        /// Indexed by (int)Kind, so every Kind value must stay below 10.
+        /// Indexed by (int)Kind, so every Kind value must stay below Kinds.Count.
         /// </summary>
-        private readonly bool[] _hidden = new bool[10];
+        private readonly bool[] _hidden = new bool[Kinds.Count];
         private bool _layerShown = true;
 
         private long _playerId;
@@ -146,7 +146,7 @@ namespace PeldeBex.Cartographer.Discovery
             {
                 // Cleared because a failed parse may have written into _hidden. The defaults then
                 // apply: the layer is on and every kind shows.
-                System.Array.Clear(_hidden, 0, _hidden.Length);
+                Array.Clear(_hidden, 0, _hidden.Length);
                 _layerShown = true;
                 if (got == FileStatus.Corrupt)
                     Log.Warning("The legend file was damaged (" + detail + ")" + (aside != null ? " and was moved to " + aside : "") + ". Showing everything.");
@@ -230,7 +230,7 @@ namespace PeldeBex.Cartographer.Discovery
             Stopwatch watch = Stopwatch.StartNew();
             Scans++;
             float radius = _cfg.RangeClamped;
-            float todayReach = radius * radius;
+            float markReach = radius * radius;
             // Objects slightly beyond the marking range still count as present. With radius 50,
             // the cut-off is 58 m, or 3364 squared.
             float keepReach = (radius + 8f) * (radius + 8f);
@@ -264,7 +264,7 @@ namespace PeldeBex.Cartographer.Discovery
                 if (dist2 > keepReach) continue;
                 _present.Add(at);
                 _presentKind.Add(kind);
-                if (dist2 <= todayReach && _mm.IsExplored(at)) _set.Add(kind, at.x, at.z, false);
+                if (dist2 <= markReach && _mm.IsExplored(at)) _set.Add(kind, at.x, at.z, false);
             }
 
             foreach (Location loc in Location.s_allLocations)
@@ -276,8 +276,8 @@ namespace PeldeBex.Cartographer.Discovery
                 // The prefab name is therefore looked up only once per location.
                 if (!_locationKinds.TryGetValue(id, out kind))
                 {
-                    Kind unused;
-                    kind = Kinds.TryLocation(Utils.GetPrefabName(loc.gameObject), out unused) ? (int)unused : -1;
+                    Kind found;
+                    kind = Kinds.TryLocation(Utils.GetPrefabName(loc.gameObject), out found) ? (int)found : -1;
                     _locationKinds[id] = kind;
                 }
                 if (kind < 0) continue;
@@ -285,15 +285,15 @@ namespace PeldeBex.Cartographer.Discovery
                 float dx = at.x - pos.x, dz = at.z - pos.z;
                 // Locations get no keep margin; they are marked only inside the plain radius and
                 // on explored map.
-                if (dx * dx + dz * dz > todayReach || !_mm.IsExplored(at)) continue;
+                if (dx * dx + dz * dz > markReach || !_mm.IsExplored(at)) continue;
                 _set.Add((Kind)kind, at.x, at.z, false);
 
                 // A tar location is dimmed when no unpicked tar lies near it.
                 if (kind == (int)Kind.Tar)
                 {
-                    Marker post = _set.Find(Kind.Tar, at.x, at.z);
+                    Marker pit = _set.Find(Kind.Tar, at.x, at.z);
                     // A null result is possible, and then nothing is dimmed.
-                    if (post != null) _set.SetDim(post, !AnyTarNear(at, 30f));
+                    if (pit != null) _set.SetDim(pit, !AnyTarNear(at, 30f));
                 }
             }
 
@@ -401,9 +401,9 @@ namespace PeldeBex.Cartographer.Discovery
                 Log.Warning("The large map has no click handler; right-clicking a marker will do nothing.");
                 return;
             }
-            // Delegate.Combine puts this handler ahead of the game's existing ones in the
+            // Added in front, this handler comes ahead of the game's existing ones in the
             // invocation list, so it runs first on every right-click.
-            handler.m_onRightClick = (Action<UIInputHandler>)Delegate.Combine(new Action<UIInputHandler>(OnMapRightClick), handler.m_onRightClick);
+            handler.m_onRightClick = new Action<UIInputHandler>(OnMapRightClick) + handler.m_onRightClick;
             _rightClickHandler = handler;
         }
 
@@ -520,9 +520,9 @@ namespace PeldeBex.Cartographer.Discovery
             Minimap mm = Minimap.instance;
             // A new Minimap instance gets fresh views and a fresh right-click hook.
             if (mm != _mm) AttachMap(mm);
-            long trailG0 = FrameCost.Now();
+            long trailT0 = FrameCost.Now();
             Trails.Pump();
-            PathCost.AddMain(FrameCost.MsSince(trailG0));
+            PathCost.AddMain(FrameCost.MsSince(trailT0));
             float now = Time.unscaledTime;
             if (now >= _nextScan && _mm != null)
             {

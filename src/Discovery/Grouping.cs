@@ -19,13 +19,13 @@ namespace PeldeBex.Cartographer.Discovery {
     public readonly int[] PerKind = new int[Kinds.Count];
 
     public string Describe() {
-      int ought = 0;
+      int kinds = 0;
       foreach (var c in PerKind)
         if (c > 0)
-          ought++;
+          kinds++;
       // With one kind only, the short wording is used, such as "Copper deposits (3)". A mixed
       // group lists each kind, so Copper 3 and Tin 1 give "Copper deposits (3), Tin".
-      if (ought <= 1)
+      if (kinds <= 1)
         return Kinds.Hover(Kind, Members.Count);
       var order = new List<int>();
       for (int i = 0; i < PerKind.Length; i++)
