@@ -187,7 +187,7 @@ namespace PeldeBex.Cartographer.Render
         {
             // The world edge as a hairline in the coastline ink.
             color = CoastC;
-            return MathX.Line(MathX.Abs(p.WorldR - 10500f) / p.MetersPerPx, 1.2f) * 0.8f;
+            return MathX.Line(MathX.Abs(p.WorldR - Painter.WorldEdge) / p.MetersPerPx, 1.2f) * 0.8f;
         }
 
         /// <summary>

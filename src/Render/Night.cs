@@ -101,7 +101,7 @@ internal sealed class Night : Style
     {
         if (!PathOwn(kind, out look)) return false;
         // The halo matches the Ground plate.
-        look.Halo = Rgb.Hex(0x10141B);
+        look.Halo = Ground;
         look.HaloA = 0.75f;
         return true;
     }
@@ -146,14 +146,14 @@ internal sealed class Night : Style
         // divided by MetersPerPx.
         float gx = MathX.Abs(p.Wx / 1000f - MathX.Floor(p.Wx / 1000f + .5f)) * 1000f / p.MetersPerPx;
         float gz = MathX.Abs(p.Wz / 1000f - MathX.Floor(p.Wz / 1000f + .5f)) * 1000f / p.MetersPerPx;
-        if (p.WorldR < 10500f)
+        if (p.WorldR < Painter.WorldEdge)
         {
             // The grid fades in as its lines go from 8 to 20 px apart, so zoomed out it vanishes.
             a = MathX.Line(System.Math.Min(gx, gz), .7f) * .5f * MathX.SmoothStep(8, 20, 1000f / p.MetersPerPx);
         }
 
         // The ring is drawn on both sides of 10500 m, including beyond the grid's cut-off.
-        float wr = MathX.Line(MathX.Abs(p.WorldR - 10500f) / p.MetersPerPx, 1.3f);
+        float wr = MathX.Line(MathX.Abs(p.WorldR - Painter.WorldEdge) / p.MetersPerPx, 1.3f);
         if (wr > a)
         {
             color = Ring;

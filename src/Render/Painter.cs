@@ -22,7 +22,7 @@ namespace PeldeBex.Cartographer.Render
     internal static class Painter
     {
         /// <summary>The world's edge, metres from its centre, where the styles draw their frame.</summary>
-        private const float WorldEdge = 10500f;
+        public const float WorldEdge = 10500f;
 
         /// <summary>
         /// Texels from the biome line per unit of atanh(lead). The lead is the margin of one

@@ -212,7 +212,7 @@ namespace PeldeBex.Cartographer.Render
         {
             if (!PathOwn(kind, out look)) return false;
             // The same paper as the sheet's base colour.
-            look.Halo = Rgb.Hex(0xEADCBC);
+            look.Halo = Paper;
             look.HaloA = 0.85f;
             return true;
         }
@@ -246,7 +246,7 @@ namespace PeldeBex.Cartographer.Render
         public override float Frame(ref Px p, out Rgb color)
         {
             color = InkC;
-            float c = (p.WorldR - 10500f) / p.MetersPerPx;
+            float c = (p.WorldR - Painter.WorldEdge) / p.MetersPerPx;
             float line = MathX.Line(MathX.Abs(c), 1.6f);
             // A second, fainter rule a little outside it — the margin double-ruled.
             float inner = MathX.Line(MathX.Abs(c - 5f), 0.8f) * 0.8f;
@@ -257,7 +257,7 @@ namespace PeldeBex.Cartographer.Render
         {
             // The paper darkens gently with distance beyond the world edge, with a compass
             // drawn near one corner.
-            float t = MathX.Clamp01((p.WorldR - 10500f) / 2500f);
+            float t = MathX.Clamp01((p.WorldR - Painter.WorldEdge) / 2500f);
             Rgb wash = PaperAt(ref p).Scale(0.97f - 0.12f * t);
             Rgb northColor;
             float compass = Ink.Compass(ref p, -9900f, -9900f, 1500f, out northColor,

@@ -114,7 +114,7 @@ namespace PeldeBex.Cartographer.Render
         {
             if (!PathOwn(kind, out look)) return false;
             // Same paper as SheetLight, so the strip reads as bare sheet around the path.
-            look.Halo = Rgb.Hex(0xF1ECDF);     // the trodden strip lies on the sheet's own light paper
+            look.Halo = SheetLight;     // the trodden strip lies on the sheet's own light paper
             look.HaloA = 0.75f;
             return true;
         }
@@ -157,7 +157,7 @@ namespace PeldeBex.Cartographer.Render
             color = Grid;
             float line = 0f;
             // The graticule is drawn only inside the 10 500 m world edge.
-            if (p.WorldR < 10500f)
+            if (p.WorldR < Painter.WorldEdge)
             {
                 float gx = MathX.Abs(p.Wx / 1000f - MathX.Floor(p.Wx / 1000f + 0.5f)) * 1000f / p.MetersPerPx;
                 float gz = MathX.Abs(p.Wz / 1000f - MathX.Floor(p.Wz / 1000f + 0.5f)) * 1000f / p.MetersPerPx;
@@ -168,7 +168,7 @@ namespace PeldeBex.Cartographer.Render
             }
 
             // The world edge: one neat ink circle.
-            float edge = MathX.Line(MathX.Abs(p.WorldR - 10500f) / p.MetersPerPx, 1.4f);
+            float edge = MathX.Line(MathX.Abs(p.WorldR - Painter.WorldEdge) / p.MetersPerPx, 1.4f);
             // Where the edge circle is the stronger of the two it takes over both colour and
             // strength.
             if (edge > line) { color = Neat; return edge * 0.9f; }
