@@ -8,7 +8,7 @@ namespace PeldeBex.Cartographer.Render
     /// </summary>
     internal sealed class Atlas : Style
     {
-        //                           Mead   Black  Ashl  Deep  Medw  Plain Misty  Mtn   Sea
+        // By biome index: Ocean, Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands, Ashlands, Deep North.
         private static readonly Rgb[] Fill = Styles.Palette(
             0xE3D6A8, 0x9CC46A, 0x4E7A4A, 0x7C7A4A, 0xD9DCE0,
             0xE6C76A, 0x8A7FA6, 0xA9483A, 0xF2F6FA);
@@ -93,8 +93,8 @@ namespace PeldeBex.Cartographer.Render
         // A small symbol around the nearest scattered point, chosen by biome.
         private static float Symbols(ref Px p)
         {
-            float ax, az, along;
-            Ink.NearestPoint(ref p, 30f, 91, out ax, out az, out along);
+            float ax, az, value;
+            Ink.NearestPoint(ref p, 30f, 91, out ax, out az, out value);
             float dx = (p.Wx - ax) / p.MetersPerPx / 1.5f, dz = (p.Wz - az) / p.MetersPerPx / 1.5f;
 
             const float h = 6f;            // half-size of the symbol square, in texels
@@ -106,19 +106,19 @@ namespace PeldeBex.Cartographer.Render
             if (biome == 4 || biome == 8)
             {
                 // A fir, on steeper ground only.
-                if (p.Slope < 0.5f || along > 0.35f) return 0f;
-                float ax2 = MathX.Abs(dx), az2 = dz;
+                if (p.Slope < 0.5f || value > 0.35f) return 0f;
+                float across = MathX.Abs(dx);
                 const float height = 4f;
-                float ay = height - ax2 * 1.2f;
+                float side = height - across * 1.2f;
                 // Beyond the height the fir's sides have no width left.
-                if (ax2 >= height) return 0f;
-                return MathX.Line(MathX.Abs(az2 - ay) * 0.7f * 1.5f, 1.4f) * 0.85f;
+                if (across >= height) return 0f;
+                return MathX.Line(MathX.Abs(dz - side) * 0.7f * 1.5f, 1.4f) * 0.85f;
             }
 
             if (biome == 3)
             {
                 // Three strokes fanning out by k, with a short base line under them.
-                if (along > 0.6f) return 0f;
+                if (value > 0.6f) return 0f;
                 float v = 0f;
                 if (dz > -0.5f && dz < 3.5f)
                     for (int k = -1; k <= 1; k++)
@@ -130,13 +130,13 @@ namespace PeldeBex.Cartographer.Render
             // A low clubbed tree, on the dense fields: a broad crown over a plain stem.
             if (p.Forest > 0.55f || biome == 2)
             {
-                if (along > 0.45f) return 0f;
-                float ax2 = dz + 2f;
-                float cw = MathX.Clamp((6f - ax2) * 0.38f, 0f, 2.2f);
-                float arms = ax2 > 0f && ax2 < 6f ? MathX.Line(MathX.Abs(MathX.Abs(dx) - cw) * 1.5f, 1.3f) : 0f;
-                float cap = ax2 > -1.5f && ax2 < 0.2f ? MathX.Line(MathX.Abs(dx) * 1.5f, 1.2f) : 0f;
-                float stem = ax2 > -0.4f && ax2 < 0.4f && MathX.Abs(dx) < 2.2f
-                    ? MathX.Line(MathX.Abs(ax2) * 1.5f, 1.2f) : 0f;
+                if (value > 0.45f) return 0f;
+                float up = dz + 2f;
+                float cw = MathX.Clamp((6f - up) * 0.38f, 0f, 2.2f);
+                float arms = up > 0f && up < 6f ? MathX.Line(MathX.Abs(MathX.Abs(dx) - cw) * 1.5f, 1.3f) : 0f;
+                float cap = up > -1.5f && up < 0.2f ? MathX.Line(MathX.Abs(dx) * 1.5f, 1.2f) : 0f;
+                float stem = up > -0.4f && up < 0.4f && MathX.Abs(dx) < 2.2f
+                    ? MathX.Line(MathX.Abs(up) * 1.5f, 1.2f) : 0f;
                 float tree = Math.Max(arms, Math.Max(cap, stem));
                 return tree * 0.8f;
             }
@@ -174,11 +174,11 @@ namespace PeldeBex.Cartographer.Render
             // Plate paper with one small muted dot at every cell of a seven-pixel grid.
             Rgb bg = Ink.Paper(ref p, PlateLight, PlateDark, 0.7f, 57);
             float pitch = 7f;
-            float gz = p.Wx / (p.MetersPerPx * pitch);
-            float gx = p.Wz / (p.MetersPerPx * pitch);
+            float gx = p.Wx / (p.MetersPerPx * pitch);
+            float gz = p.Wz / (p.MetersPerPx * pitch);
             // Offsets from the cell centre in texels, each within -3.5 to 3.5.
-            float cx = (gz - MathX.Floor(gz) - 0.5f) * pitch;
-            float cz = (gx - MathX.Floor(gx) - 0.5f) * pitch;
+            float cx = (gx - MathX.Floor(gx) - 0.5f) * pitch;
+            float cz = (gz - MathX.Floor(gz) - 0.5f) * pitch;
             float dist = MathX.Sqrt(cx * cx + cz * cz);
             return bg.Over(FogDot, MathX.Line(dist, 1.2f) * 0.5f);
         }

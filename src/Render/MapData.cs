@@ -85,7 +85,7 @@ namespace PeldeBex.Cartographer.Render
                 || mist == null || mist.Length != n || ash == null || ash.Length != n)
                 throw new ArgumentException("a mask has the wrong length");
 
-            // {-- height, in two fields: relief (floored at 12), then bathymetry (capped at 40)
+            // Height, in two fields: relief (floored at 12), then bathymetry (capped at 40)
             float[] floored = new float[n];
             float[] capped = new float[n];
             for (int i = 0; i < n; i++)
@@ -144,7 +144,7 @@ namespace PeldeBex.Cartographer.Render
             lead = new byte[n];
             for (int i = 0; i < n; i++) lead[i] = 255;
 
-            // {-- the window's weights, sigma 2.2, independent of position: computed once
+            // The window's weights, sigma 2.2, independent of position: computed once
             float[] w = new float[121];
             float total = 0f;
             for (int dy = -5; dy <= 5; dy++)
@@ -159,7 +159,7 @@ namespace PeldeBex.Cartographer.Render
             // The weights are normalized to sum 1. With valid indices, s1 - s2 then stays in 0..1.
             for (int i = 0; i < w.Length; i++) w[i] /= total;
 
-            // {-- which texels need it
+            // Which texels need it.
             byte[] need = new byte[n];
             for (int y = 0; y < size; y++)
             {
@@ -179,7 +179,7 @@ namespace PeldeBex.Cartographer.Render
             // blend to their own biome with lead 255 anyway.
             Grow(need, size, 5);
 
-            // {-- the blend, where needed
+            // The blend, where needed.
             float[] acc = new float[BiomeCount];
             for (int y = 0; y < size; y++)
             {
@@ -206,7 +206,7 @@ namespace PeldeBex.Cartographer.Render
                         }
                     }
 
-                    // {-- the two heaviest biomes; with nothing in second place the runner-up is the primary.
+                    // The two heaviest biomes; with nothing in second place the runner-up is the primary.
                     int b1 = src[i], b2 = src[i];
                     float s1 = -1f, s2 = -1f;
                     for (int c = 0; c < BiomeCount; c++)
@@ -223,8 +223,7 @@ namespace PeldeBex.Cartographer.Render
                     second[i] = (byte)b2;
                     // Lead is the primary's margin over the runner-up. For example, weights 0.6
                     // and 0.3 give 0.3, stored as 77.
-                    float total2 = s1 - s2;
-                    lead[i] = (byte)(MathX.Clamp01(total2) * 255f + 0.5f);
+                    lead[i] = (byte)(MathX.Clamp01(s1 - s2) * 255f + 0.5f);
                 }
             }
         }

@@ -97,7 +97,7 @@ internal sealed class Night : Style
         return land;
     }
 
-    public override bool Path(Map.PathKind kind, ref Px p, out Render.PathLook look)
+    public override bool Path(PathKind kind, ref Px p, out PathLook look)
     {
         if (!PathOwn(kind, out look)) return false;
         // The halo matches the Ground plate.
@@ -107,15 +107,15 @@ internal sealed class Night : Style
     }
 
     /// <summary>The dirt, paved and cultivated hues — all night values.</summary>
-    private static bool PathOwn(Map.PathKind kind, out Render.PathLook look)
+    private static bool PathOwn(PathKind kind, out PathLook look)
     {
         switch (kind)
         {
-            case Map.PathKind.Dirt:
+            case PathKind.Dirt:
                 look = PathLook.Of(Rgb.Hex(0x5A4128), 0.55f, Rgb.Hex(0xE0A060), 0.5f); return true;
-            case Map.PathKind.Paved:
+            case PathKind.Paved:
                 look = PathLook.Of(Rgb.Hex(0x3A4250), 0.8f, Rgb.Hex(0xA8C8D8), 0.7f); return true;
-            case Map.PathKind.Cultivated:
+            case PathKind.Cultivated:
                 look = PathLook.Of(Rgb.Hex(0x2E3A1E), 0.6f, Rgb.Hex(0x7FA050), 0.35f);
                 look.Furrows = 1.2f; look.FurrowInk = Rgb.Hex(0x4A5A30); look.FurrowA = 0.35f;
                 return true;

@@ -66,7 +66,7 @@ namespace PeldeBex.Cartographer.Render
             // With no octave kept, for example when the first cell is already under 1.5 px, the
             // result is 0.
             if (norm <= 0f) return 0f;
-            return (sum / norm) * 0.5f / 0.5f;
+            return sum / norm;
         }
     }
 }

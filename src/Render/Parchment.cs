@@ -18,7 +18,7 @@ namespace PeldeBex.Cartographer.Render
         private static readonly Rgb SeaWash   = Rgb.Hex(0x86ABB0);
         private static readonly Rgb LavaWash  = Rgb.Hex(0xB2442A);
 
-        //                            Mead  Black Ashl Deep Medw Plain Misty Mtn  Sea
+        // By biome index: Ocean, Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands, Ashlands, Deep North.
         private static readonly Rgb[] Wash = Styles.Palette(
             0xD9C9A0, 0xC9CF96, 0x9FAE7E, 0xA9A27A, 0xE4DACB,
             0xE3C98A, 0xB5A9B4, 0xC49379, 0xE9E8E2);
@@ -94,8 +94,7 @@ namespace PeldeBex.Cartographer.Render
                 // Max rather than a sum, so crossing strokes do not darken each other.
                 ink = Math.Max(ink, Hachure(ref p));
                 ink = Math.Max(ink, Trees(ref p));
-                bool onTheSide;
-                float contour = 0.22f * Ink.Contour(ref p, p.H, p.Slope * 12f, 50f, 0, 0.7f, 0.7f, out onTheSide);
+                float contour = 0.22f * Ink.Contour(ref p, p.H, p.Slope * 12f, 50f, 0, 0.7f, 0.7f, out _);
                 ink = Math.Max(ink, contour);
                 if (ink > 0f) rgb = rgb.Over(InkC, ink);
             }
@@ -165,15 +164,15 @@ namespace PeldeBex.Cartographer.Render
             cover *= MathX.Clamp01(density) * (0.35f + 0.65f * inside);
 
             const float radius = 12f;
-            float cx, cz, along;
-            float near = Ink.NearestPoint(ref p, radius, 77, out cx, out cz, out along);
+            float cx, cz, value;
+            float near = Ink.NearestPoint(ref p, radius, 77, out cx, out cz, out value);
 
             // A point draws a tree only while its value is at most 0.85 × cover, so denser cover
             // keeps more points.
-            if (along > cover * 0.85f) return 0f;
+            if (value > cover * 0.85f) return 0f;
             // The crown radius runs from 2.6 to 3.5, set by the fractional part of the point's
             // value × 7.
-            float half = 2.6f + (along * 7f - MathX.Floor(along * 7f)) * 0.9f;
+            float half = 2.6f + (value * 7f - MathX.Floor(value * 7f)) * 0.9f;
 
             float dxm = (p.Wx - cx) / p.MetersPerPx;
             float dzm = (p.Wz - cz) / p.MetersPerPx;
@@ -189,16 +188,16 @@ namespace PeldeBex.Cartographer.Render
                 // Tufts rather than solid little trees in the mist.
                 float u = dzm + 1f;
                 float band = MathX.Clamp((3.6f - u) * 0.42f, 0f, 1.6f);
-                float upside = u > -0.6f && u < 3.6f ? MathX.Line(MathX.Abs(dx), band * 2f) : 0f;
-                stroke = Math.Max(upside > 0f ? MathX.Line(MathX.Abs(MathX.Abs(dx) - band), 0.8f) : 0f,
-                                  upside * 0.25f);
+                float tuft = u > -0.6f && u < 3.6f ? MathX.Line(MathX.Abs(dx), band * 2f) : 0f;
+                stroke = Math.Max(tuft > 0f ? MathX.Line(MathX.Abs(MathX.Abs(dx) - band), 0.8f) : 0f,
+                                  tuft * 0.25f);
             }
             else
             {
                 // A ring with a faint fill: a hollow crown.
-                float ringD = MathX.Line(MathX.Abs(r - half), 0.8f);
-                float density2 = MathX.Line(r, half * 2f) * 0.18f;
-                stroke = Math.Max(ringD, density2);
+                float ring = MathX.Line(MathX.Abs(r - half), 0.8f);
+                float fill = MathX.Line(r, half * 2f) * 0.18f;
+                stroke = Math.Max(ring, fill);
             }
             float spine = dzm < -0.6f && dzm > -2.4f ? MathX.Line(MathX.Abs(dx), 0.7f) : 0f;
 

@@ -8,7 +8,7 @@ namespace PeldeBex.Cartographer.Render
     /// </summary>
     internal sealed class Topographic : Style
     {
-        //                              Mead  Black Ashl Deep Medw Plain Misty Mtn  Sea
+        // By biome index: Ocean, Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands, Ashlands, Deep North.
         private static readonly Rgb[] Tint = Styles.Palette(
             0xE8E0C8, 0xE6EBCF, 0xDCE3C8, 0xDAD8BC, 0xEDEBE6,
             0xF1E7C4, 0xE1DCE6, 0xE6D3CA, 0xF2F6F8);
@@ -79,13 +79,12 @@ namespace PeldeBex.Cartographer.Render
 
                 rgb = rgb.Scale(Ink.Shade(ref p, snowy ? 0.20f : 0.32f, 1.6f));
 
-                // The slope contours: closed curves draw strongest, and snow carries a
+                // The slope contours: the major lines draw strongest, and snow carries a
                 // darker line.
-                bool closed;
-                float contour = Ink.Contour(ref p, p.H, p.Slope * 12f, 10f, 5, 0.75f, 1.35f, out closed);
+                float contour = Ink.Contour(ref p, p.H, p.Slope * 12f, 10f, 5, 0.75f, 1.35f, out bool major);
                 if (contour > 0f)
                 {
-                    rgb = rgb.Over(snowy ? SnowContour : Contour, contour * (closed ? 0.9f : snowy ? 0.7f : 0.55f));
+                    rgb = rgb.Over(snowy ? SnowContour : Contour, contour * (major ? 0.9f : snowy ? 0.7f : 0.55f));
                 }
 
                 // A fainter half-contour between the main ones.
