@@ -414,19 +414,17 @@ internal sealed class TileLayer
 
         HashSet<long> coarse = _shownCoarse;
         coarse.Clear();
-        const float fadeWindow = 0.2f;
         foreach (long k in order)
         {
             int tx = (int)(k & 0xFFFFFFFF), ty = (int)(k >> 32);
             TileCache.Tile tile = cache.Get(TileCache.KeyOf(level, tx, ty));
-            if (tile != null && tile.Revealed && now - tile.RevealedAt >= fadeWindow) continue;
+            if (tile != null && tile.Revealed && now - tile.RevealedAt >= TileHold.FadeSeconds) continue;
             // A tile still within 0.2 s of its reveal gets the nearest revealed ancestor, one or
             // two levels up and never level 0. For example, (13,6) at level 4 tries (6,3) at level
             // 3, then (3,1) at level 2.
             for (int up = 1; up <= 2 && level - up >= 1; up++)
             {
-                int shift = up;
-                int pgx = tx >> shift, pgy = ty >> shift;
+                int pgx = tx >> up, pgy = ty >> up;
                 long pk = TileCache.KeyOf(level - up, pgx, pgy);
                 TileCache.Tile parent = cache.Get(pk);
                 if (parent == null || !parent.Revealed) continue;
