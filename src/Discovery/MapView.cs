@@ -183,7 +183,7 @@ namespace PeldeBex.Cartographer.Discovery {
         var v = n < _views.Count ? _views[n] : NewView();
         n++;
         v.Rt.anchoredPosition = new Vector2(g.X, g.Y);
-        var sprite = Ui.UiKit.Icon(g.Kind);
+        var sprite = UiKit.Icon(g.Kind);
         if (v.Icon.sprite != sprite)
           v.Icon.sprite = sprite;
         // A group is drawn faded only when every one of its members is dimmed.

@@ -37,7 +37,7 @@ namespace PeldeBex.Cartographer.Render
             if (p.Water)
             {
                 // Two flat fills, shelf and open sea, split at 18 m of depth.
-                rgb = Rgb.Lerp(Shelf, Sea, MathX.Clamp01((p.Depth - 18f) / System.Math.Max(p.DepthGrad, 0.001f) / p.Step + 0.5f));
+                rgb = Rgb.Lerp(Shelf, Sea, MathX.Clamp01((p.Depth - 18f) / Math.Max(p.DepthGrad, 0.001f) / p.Step + 0.5f));
 
                 // A darker tint along the shore.
                 rgb = rgb.Over(CoastC, 0.18f * MathX.Exp(-p.CoastM / 30f));
@@ -198,13 +198,13 @@ namespace PeldeBex.Cartographer.Render
         public override float FogAmount(float open, float step)
         {
             // A soft fade instead of a hard edge.
-            return MathX.Clamp01((0.8f - open) / System.Math.Max(0.35f * step, 0.01f) + 0.5f);
+            return MathX.Clamp01((0.8f - open) / Math.Max(0.35f * step, 0.01f) + 0.5f);
         }
 
         public override float FogNear(float distTexels, float step)
         {
             // A soft fade into the fog edge.
-            return MathX.Clamp01((0.3f - distTexels) / System.Math.Max(step, 0.01f) + 0.5f);
+            return MathX.Clamp01((0.3f - distTexels) / Math.Max(step, 0.01f) + 0.5f);
         }
 
         public override float FogRim(float fog, float step, out Rgb color)

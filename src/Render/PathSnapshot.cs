@@ -19,7 +19,7 @@ namespace PeldeBex.Cartographer.Render
             new Dictionary<long, byte[]>(), new Dictionary<long, byte[]>());
 
         private readonly Dictionary<long, byte[]> _zones;   // kind, one byte per cell
-        private readonly Dictionary<long, byte[]> _dist;    // the nearest path edge, three species
+        private readonly Dictionary<long, byte[]> _dist;    // the nearest path edge, three kinds
 
         public PathSnapshot(Dictionary<long, byte[]> zones, Dictionary<long, byte[]> dist)
         {
